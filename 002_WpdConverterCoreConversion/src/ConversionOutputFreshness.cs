@@ -45,7 +45,7 @@ public static class ConversionOutputFreshness
     /// <summary>
     /// Resolves source size for skip-by-estimate when the file's FileSize is unset (0).
     /// </summary>
-    public static long ResolveSourceBytes(Models.WpdFileInfo file, string inputPath)
+    public static long ResolveSourceBytes(WpdFileInfo file, string inputPath)
     {
         // A positive recorded size wins; the disk is read only when the size is unset.
         if (file.FileSize > 0)

@@ -110,7 +110,7 @@ internal static class InsetPixDecoder
         var redBits = file[mode + 27];
         var greenBits = file[mode + 28];
         var blueBits = file[mode + 25];
-        var palette = BuildPalette(file, items, 1 << Math.Min(8, bitPlanes), blueBits, intensBits, redBits, greenBits);
+        var palette = BuildPalette(file, items, 1 << Math.Min(8, bitPlanes), intensBits, redBits, greenBits, blueBits);
 
         // Tile table header, followed by the tiles keyed 0x8000 | index.
         var t = dataItem.offset;

@@ -628,7 +628,7 @@ internal static class WordStarWriters
                                         new DocumentFormat.OpenXml.Drawing.AdjustValueList())
                                     {
                                         Preset = DocumentFormat.OpenXml.Drawing.ShapeTypeValues.Rectangle
-                                    }))
+                                    })))
                         { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" })
                     )
                 {
@@ -636,7 +636,7 @@ internal static class WordStarWriters
                     DistanceFromBottom = 0U,
                     DistanceFromLeft = 0U,
                     DistanceFromRight = 0U
-                }));
+                });
         return new DocumentFormat.OpenXml.Wordprocessing.Run(drawing);
     }
 
