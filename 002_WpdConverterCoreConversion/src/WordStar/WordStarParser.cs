@@ -92,8 +92,9 @@ internal static class WordStarParser
         for (int i = 0; i < bytes.Length; i++)
         {
             byte b = bytes[i];
-            // In UTF-8 an A0 byte always follows another high byte, never an ASCII character.
-            if (b == 0xA0 && i > 0 && bytes[i - 1] is > 0x20 and < 0x7F)
+            // In UTF-8 an A0 byte always follows another high byte, never an ASCII character;
+            // justification pads with runs of soft spaces after a word.
+            if (b == 0xA0 && i > 0 && bytes[i - 1] is (> 0x20 and < 0x7F) or 0xA0)
                 softSpaces++;
             else if (b is 0x02 or 0x04 or 0x13 or 0x14 or 0x16 or 0x18 or 0x19)
                 printControls++;
