@@ -63,6 +63,21 @@ public sealed class SamPreviewTests : IDisposable
         Assert.Contains("Ami Pro", error);
     }
 
+    [Fact]
+    public void SamnaWord_IsToldAndPreviewed()
+    {
+        var samna = Write("samna.doc", "\u001aS\0\0\u0003\0\0\u0010\u0002A\0\0First line\r\nSecond \u0002bold\u0002 word\u001a");
+        var other = Write("doc.sam", Sam(Body));
+
+        Assert.True(SamnaWordConverter.SniffIsSamnaWord(samna));
+        Assert.True(SamnaWordConverter.TryGetPreviewText(samna, 1000, out var text, out var error), error);
+        Assert.Equal("First line" + Environment.NewLine + "Second bold word", text);
+        Assert.False(SamnaWordConverter.SniffIsSamnaWord(other));
+        Assert.False(SamnaWordConverter.SniffIsSamnaWord(Path.Combine(_dir, "missing.doc")));
+        Assert.False(SamnaWordConverter.TryGetPreviewText(other, 1000, out _, out error));
+        Assert.NotNull(error);
+    }
+
     [Theory]
     [InlineData("<+!>b<-!>n<+\">i<+#>iu<-\"><-#>n", "b|n|i|iu|n", "Bold|None|Italic|Italic, Underline|None")]
     [InlineData("<+)>d<-)><+$>w<-$><+&>s<-&><+'>b<-'><+%>x<-%>", "d|w|s|b|x",
