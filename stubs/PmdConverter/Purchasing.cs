@@ -1,0 +1,137 @@
+// Stand-in for the maker's purchasing library (PmdConverter.Purchasing): the host contract,
+// product options, bootstrap and remote pricing that the app calls. There is no vendor server
+// here, so no remote pricing ever comes, and billing takes no payment and answers unpaid.
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+
+namespace PmdConverter.Purchasing;
+
+/// <summary>What the app does for the purchase dialogs.</summary>
+public interface IPurchaseHost
+{
+    /// <summary>Activates a licence key the user entered.</summary>
+    PurchaseActivationResult ActivateLicense(string licenseKey);
+
+    /// <summary>Called after an activation, so the app can follow the new licence state.</summary>
+    void NotifyLicenseStateChanged();
+
+    /// <summary>Gives a purchase dialog the app's window chrome.</summary>
+    void ApplyDialogChrome(Window window);
+}
+
+/// <summary>Outcome of a licence activation, as the purchase dialogs show it.</summary>
+public sealed class PurchaseActivationResult
+{
+    /// <param name="success">True when the licence was activated.</param>
+    /// <param name="errorMessage">Why it was not; null on success.</param>
+    public PurchaseActivationResult(bool success, string? errorMessage)
+    {
+        Success = success;
+        ErrorMessage = errorMessage;
+    }
+
+    public bool Success { get; }
+    public string? ErrorMessage { get; }
+}
+
+/// <summary>How checkout pages are shown.</summary>
+public enum CheckoutUiMode
+{
+    /// <summary>Checkout opens only inside an embedded WebView2 window.</summary>
+    WebView2Only,
+}
+
+/// <summary>The product's purchase settings: vendor addresses, payment links, prices and trial.</summary>
+public sealed class PurchaseProductOptions
+{
+    /// <summary>Base address of the vendor's purchase API.</summary>
+    public string ApiBaseUrl { get; init; } = "";
+    /// <summary>Path under the API base that answers the product's pricing.</summary>
+    public string PricingPath { get; init; } = "";
+    /// <summary>WebView2 profile folder for checkout, relative to local app data.</summary>
+    public string WebView2UserDataFolderName { get; init; } = "";
+    /// <summary>Product name shown in the purchase dialogs.</summary>
+    public string ProductDisplayName { get; init; } = "";
+    /// <summary>What the licence is used on, for the dialogs' wording (e.g. "WordStar").</summary>
+    public string LicenseUseSubject { get; init; } = "";
+    /// <summary>Payment link for the Standard licence.</summary>
+    public string StripePaymentLink { get; init; } = "";
+    /// <summary>Displayed price of the Standard licence.</summary>
+    public string LicensePriceDisplay { get; init; } = "";
+    /// <summary>Payment link for Standard and Plus together.</summary>
+    public string PlusBundleStripePaymentLink { get; init; } = "";
+    /// <summary>Displayed price of Standard and Plus together.</summary>
+    public string PlusBundlePriceDisplay { get; init; } = "";
+    /// <summary>Payment link for Plus added to a Standard licence.</summary>
+    public string PlusAddonStripePaymentLink { get; init; } = "";
+    /// <summary>Displayed price of Plus added to a Standard licence.</summary>
+    public string PlusAddonPriceDisplay { get; init; } = "";
+    /// <summary>Payment link for the commercial Standard licence.</summary>
+    public string CommercialStripePaymentLink { get; init; } = "";
+    /// <summary>Displayed price of the commercial Standard licence.</summary>
+    public string CommercialLicensePriceDisplay { get; init; } = "";
+    /// <summary>Payment link for the commercial Standard and Plus bundle.</summary>
+    public string PlusCommercialStripePaymentLink { get; init; } = "";
+    /// <summary>Displayed price of the commercial Standard and Plus bundle.</summary>
+    public string PlusCommercialPriceDisplay { get; init; } = "";
+    /// <summary>Payment link for commercial Plus added to a Standard licence.</summary>
+    public string PlusAddonCommercialStripePaymentLink { get; init; } = "";
+    /// <summary>Displayed price of commercial Plus added to a Standard licence.</summary>
+    public string PlusAddonCommercialPriceDisplay { get; init; } = "";
+    /// <summary>Files the trial may convert; zero or less leaves the trial limit unset.</summary>
+    public int TrialFileLimit { get; init; }
+    /// <summary>Further address parts that mark a checkout page as the success page.</summary>
+    public IReadOnlyList<string> AdditionalCheckoutSuccessPathContains { get; init; } = [];
+    /// <summary>Locale for checkout pages, asked each time one opens; null leaves it to the page.</summary>
+    public Func<string?> CheckoutUiLocale { get; init; } = () => null;
+    /// <summary>How checkout pages are shown.</summary>
+    public CheckoutUiMode CheckoutUiMode { get; init; }
+}
+
+/// <summary>Pricing as the vendor's server reports it.</summary>
+/// <param name="TrialFileLimit">The server's trial file limit; null when it sent none.</param>
+public sealed record RemotePricingInfo(int? TrialFileLimit);
+
+/// <summary>Where the app hears about pricing from the vendor's server.</summary>
+public static class RemotePricing
+{
+    /// <summary>Called with the pricing once it is known, including when none came.</summary>
+    public static Action<RemotePricingInfo>? PricingApplied { get; set; }
+}
+
+/// <summary>Sets up purchasing for the process.</summary>
+public static class PurchaseBootstrap
+{
+    /// <summary>The host given to <see cref="Configure"/>; null before it.</summary>
+    public static IPurchaseHost? Host { get; private set; }
+
+    /// <summary>The options given to <see cref="Configure"/>; null before it.</summary>
+    public static PurchaseProductOptions? Options { get; private set; }
+
+    /// <summary>
+    /// Keeps the host and options, then reports the pricing. The stand-in has no vendor server to
+    /// ask, so it reports that no remote pricing came and the app keeps its own trial limit.
+    /// </summary>
+    [MemberNotNull(nameof(Host), nameof(Options))]
+    public static void Configure(IPurchaseHost host, PurchaseProductOptions options)
+    {
+        Host = host;
+        Options = options;
+        RemotePricing.PricingApplied?.Invoke(new RemotePricingInfo(TrialFileLimit: null));
+    }
+}
+
+/// <summary>Payment for a licence.</summary>
+public static class Billing
+{
+    /// <summary>
+    /// Runs checkout at <paramref name="paymentLink"/> and answers whether it was paid. The
+    /// stand-in takes no payment, so the answer is always unpaid (false).
+    /// </summary>
+    public static Task<bool> CheckoutAsync(string paymentLink, CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(paymentLink);
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(false);
+    }
+}
