@@ -20,19 +20,9 @@ public interface IPurchaseHost
 }
 
 /// <summary>Outcome of a licence activation, as the purchase dialogs show it.</summary>
-public sealed class PurchaseActivationResult
-{
-    /// <param name="success">True when the licence was activated.</param>
-    /// <param name="errorMessage">Why it was not; null on success.</param>
-    public PurchaseActivationResult(bool success, string? errorMessage)
-    {
-        Success = success;
-        ErrorMessage = errorMessage;
-    }
-
-    public bool Success { get; }
-    public string? ErrorMessage { get; }
-}
+/// <param name="Success">True when the licence was activated.</param>
+/// <param name="ErrorMessage">Why it was not; null on success.</param>
+public sealed record PurchaseActivationResult(bool Success, string? ErrorMessage);
 
 /// <summary>How checkout pages are shown.</summary>
 public enum CheckoutUiMode
