@@ -31,44 +31,36 @@ public enum CheckoutUiMode
     WebView2Only,
 }
 
-/// <summary>The product's purchase settings: vendor addresses, payment links, prices and trial.</summary>
+/// <summary>
+/// The product's purchase settings. Each <c>…StripePaymentLink</c> is the checkout page of one
+/// licence (Standard, Plus bundle, Plus add-on, each also commercial) and its <c>…PriceDisplay</c>
+/// the price shown for it.
+/// </summary>
 public sealed class PurchaseProductOptions
 {
     /// <summary>Base address of the vendor's purchase API.</summary>
     public string ApiBaseUrl { get; init; } = "";
     /// <summary>Path under the API base that answers the product's pricing.</summary>
     public string PricingPath { get; init; } = "";
-    /// <summary>WebView2 profile folder for checkout, relative to local app data.</summary>
+    /// <summary>Folder name of the checkout window's WebView2 profile.</summary>
     public string WebView2UserDataFolderName { get; init; } = "";
     /// <summary>Product name shown in the purchase dialogs.</summary>
     public string ProductDisplayName { get; init; } = "";
     /// <summary>What the licence is used on, for the dialogs' wording (e.g. "WordStar").</summary>
     public string LicenseUseSubject { get; init; } = "";
-    /// <summary>Payment link for the Standard licence.</summary>
     public string StripePaymentLink { get; init; } = "";
-    /// <summary>Displayed price of the Standard licence.</summary>
     public string LicensePriceDisplay { get; init; } = "";
-    /// <summary>Payment link for Standard and Plus together.</summary>
     public string PlusBundleStripePaymentLink { get; init; } = "";
-    /// <summary>Displayed price of Standard and Plus together.</summary>
     public string PlusBundlePriceDisplay { get; init; } = "";
-    /// <summary>Payment link for Plus added to a Standard licence.</summary>
     public string PlusAddonStripePaymentLink { get; init; } = "";
-    /// <summary>Displayed price of Plus added to a Standard licence.</summary>
     public string PlusAddonPriceDisplay { get; init; } = "";
-    /// <summary>Payment link for the commercial Standard licence.</summary>
     public string CommercialStripePaymentLink { get; init; } = "";
-    /// <summary>Displayed price of the commercial Standard licence.</summary>
     public string CommercialLicensePriceDisplay { get; init; } = "";
-    /// <summary>Payment link for the commercial Standard and Plus bundle.</summary>
     public string PlusCommercialStripePaymentLink { get; init; } = "";
-    /// <summary>Displayed price of the commercial Standard and Plus bundle.</summary>
     public string PlusCommercialPriceDisplay { get; init; } = "";
-    /// <summary>Payment link for commercial Plus added to a Standard licence.</summary>
     public string PlusAddonCommercialStripePaymentLink { get; init; } = "";
-    /// <summary>Displayed price of commercial Plus added to a Standard licence.</summary>
     public string PlusAddonCommercialPriceDisplay { get; init; } = "";
-    /// <summary>Files the trial may convert; zero or less leaves the trial limit unset.</summary>
+    /// <summary>Files the trial may convert: the product's own default.</summary>
     public int TrialFileLimit { get; init; }
     /// <summary>Further address parts that mark a checkout page as the success page.</summary>
     public IReadOnlyList<string> AdditionalCheckoutSuccessPathContains { get; init; } = [];
