@@ -1,6 +1,6 @@
 // Stand-in for the maker's purchasing library (PmdConverter.Purchasing): the host contract,
 // product options, bootstrap and remote pricing that the app calls. There is no vendor server
-// here, so no remote pricing ever comes, and billing takes no payment and answers unpaid.
+// here, so no remote pricing ever comes; the stand-in has no checkout and takes no payment.
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 
@@ -100,20 +100,5 @@ public static class PurchaseBootstrap
         Host = host;
         Options = options;
         RemotePricing.PricingApplied?.Invoke(new RemotePricingInfo(TrialFileLimit: null));
-    }
-}
-
-/// <summary>Payment for a licence.</summary>
-public static class Billing
-{
-    /// <summary>
-    /// Runs checkout at <paramref name="paymentLink"/> and answers whether it was paid. The
-    /// stand-in takes no payment, so the answer is always unpaid (false).
-    /// </summary>
-    public static Task<bool> CheckoutAsync(string paymentLink, CancellationToken cancellationToken = default)
-    {
-        ArgumentException.ThrowIfNullOrWhiteSpace(paymentLink);
-        cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(false);
     }
 }
