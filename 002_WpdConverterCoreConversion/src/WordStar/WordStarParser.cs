@@ -323,7 +323,7 @@ internal static class WordStarParser
             if (!_line.IsEmpty || _pageBreak)
                 EndLine();
 
-            _page.Justify = _page.Justify || _justify;
+            _page.Justify = _justify;
             var headers = RunningLines(0);
             var footers = RunningLines(3);
             return new WordStarDocument
