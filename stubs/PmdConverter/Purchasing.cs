@@ -1,6 +1,6 @@
 // Stand-in for the maker's purchasing library (PmdConverter.Purchasing): the host contract,
 // product options, bootstrap and remote pricing that the app calls. There is no vendor server
-// here, so no remote pricing ever comes; the stand-in has no checkout and takes no payment.
+// here, so no remote pricing ever comes; its checkout (PurchaseDialogs.cs) takes no payment.
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 
