@@ -45,6 +45,10 @@ internal sealed class Settings : ApplicationSettingsBase
     [UserScopedSetting, DefaultSettingValue("Tree")]
     public string KnowledgeMapLeftSidebarMode { get => Get<string>(); set => Set(value); }
 
+    /// <summary>Files the main window has converted, which the trial counts against its limit.</summary>
+    [UserScopedSetting, DefaultSettingValue("0")]
+    public int TrialFilesConverted { get => Get<int>(); set => Set(value); }
+
     // Each setting is stored under its property's name.
     private T Get<T>([CallerMemberName] string name = "") => (T)this[name];
 
