@@ -119,6 +119,7 @@ public sealed class MainWindow : Window
                         outputs.Add((format, output));
                 }
 
+                // Every output current: nothing to do. With no format checked, the core reports it.
                 if (formats.Count > 0 && outputs.Count == 0)
                     continue;
 
