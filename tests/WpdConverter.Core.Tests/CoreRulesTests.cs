@@ -198,4 +198,40 @@ public class CoreRulesTests
         Assert.Equal(5 * 255 / 63, image.GetPixel(0, 0).R);
         Assert.Equal(10 * 255 / 63, image.GetPixel(1, 0).G);
     }
+
+    [Fact]
+    public void PixTiles_OnTheBottomEdgeKeepEachPlanesWholeData()
+    {
+        // An 8 x 1 image in one 8 x 2 tile with two planes: the second plane's data starts after
+        // both rows of the first.
+        var pix = new byte[96];
+        void U16(int at, int value) { pix[at] = (byte)value; pix[at + 1] = (byte)(value >> 8); }
+        void Item(int index, int id, int size, int offset)
+        {
+            U16(4 + index * 8, id);
+            U16(6 + index * 8, size);
+            BitConverter.GetBytes(offset).CopyTo(pix, 8 + index * 8);
+        }
+        U16(0, pix.Length);
+        U16(2, 4);
+        Item(0, 0, 32, 36);
+        Item(1, 1, 16, 68);
+        Item(2, 2, 8, 84);
+        Item(3, 0x8000, 4, 92);
+        pix[36 + 1] = 1; // bitmap
+        U16(36 + 18, 8);
+        U16(36 + 20, 1);
+        pix[36 + 22] = 2; // two planes
+        pix[36 + 27] = 8;
+        pix[68 + 8 + 1] = 255; // entry 2 is red
+        U16(84, 2); // tile rows
+        U16(86, 8); // tile width in pixels
+        U16(88, 1);
+        U16(90, 1);
+        new byte[] { 0x00, 0x00, 0xFF, 0x00 }.CopyTo(pix, 92); // plane 0 all clear, plane 1 all set
+
+        Assert.True(InsetPixDecoder.TryDecode(pix, out byte[] png, out _, out _));
+        using var image = new Bitmap(new MemoryStream(png));
+        Assert.Equal(255, image.GetPixel(7, 0).R);
+    }
 }

@@ -30,6 +30,8 @@ public sealed class SamPreviewTests : IDisposable
         Assert.Equal(Expected, text);
         Assert.True(SamConverter.TryGetPreviewText(path, 5, out text, out _));
         Assert.Equal("Hello", text);
+        // The [tag] style sections sit in the header, before [edoc].
+        Assert.Equal(["Body Text"], SamParser.Parse(path).Styles);
     }
 
     [Fact]

@@ -75,13 +75,15 @@ public class WordStarParserTests
     {
         using var folder = new TempFolder();
         var windows = ParseBytes(folder, Latin("# VV # 2.0\r\nA Windows document paragraph.\r\n"));
-        var ws2000 = ParseBytes(folder, Latin("\u007F WS2000\u007FText of a document.\n\n"));
+        var ws2000 = ParseBytes(folder, Latin("\u007F WS2000\u007FText of a document.\u007FPIC.PCX\u00FF\u00FF\u007F\n\n"));
         var byExtension = ParseBytes(folder, Latin("Plain prose saved by Windows.\r\n"), "NOTE.WSD");
         var dos = ParseBytes(folder, Latin("Plain prose saved by Windows.\r\n"), "NOTE.WS");
 
         Assert.Equal(WordStarEra.Windows, windows.Era);
         Assert.Equal("WordStar for Windows 2.0", windows.HeaderNote);
         Assert.Equal(WordStarEra.WordStar2000, ws2000.Era);
+        // The graphic's file name is padded with FFh bytes.
+        Assert.Contains(ws2000.Paragraphs.SelectMany(p => p.Runs), r => r.MissingGraphic && r.Text == "[PIC.PCX]");
         Assert.Equal(WordStarEra.Windows, byExtension.Era);
         Assert.Equal(WordStarEra.Dos, dos.Era);
     }

@@ -8,7 +8,7 @@ internal sealed class SamDocument
     /// <summary>The <c>[charset]</c> code as written; empty when the header has none.</summary>
     public string Charset { get; set; } = "";
 
-    /// <summary>Style names from <c>[tag]</c> sections in the body.</summary>
+    /// <summary>Style names from <c>[tag]</c> sections in the header.</summary>
     public List<string> Styles { get; } = [];
 
     public List<string> FieldNames { get; } = [];

@@ -184,7 +184,7 @@ internal static class SamParser
             Charset = charsetKey,
         };
 
-        foreach (Match styleMatch in TagSectionRegex.Matches(body))
+        foreach (Match styleMatch in TagSectionRegex.Matches(header))
         {
             document.Styles.Add(styleMatch.Groups[1].Value);
         }

@@ -154,15 +154,15 @@ internal static class InsetPixDecoder
 
                 var originX = x * tileH;
                 var originY = y * tileW;
-                // Tiles on the bottom edge decode only the rows that fall inside the image, so
-                // their data is read only that far.
+                // Tiles on the bottom edge are stored whole, plane after plane, so every row is
+                // decoded and only the rows that fall inside the image are drawn.
                 var visibleRows = Math.Min(tileW, height - originY);
                 if (originX >= width || visibleRows <= 0)
                 {
                     continue;
                 }
                 var tile = DecompressTile(file.AsSpan(td.offset, td.size),
-                    bytesPerRow, visibleRows, bitPlanes);
+                    bytesPerRow, tileW, bitPlanes);
                 if (tile != null)
                 {
                     BlitTile(pixels, width, height, tile, bytesPerRow, visibleRows,

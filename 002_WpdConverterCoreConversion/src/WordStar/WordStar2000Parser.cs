@@ -766,12 +766,12 @@ public static class WordStar2000Parser
 
         var candidates = new List<string>
         {
-            Encoding.ASCII.GetString(segment)
+            Encoding.Latin1.GetString(segment)
         };
         // The whole segment is tried first, then the interior without a matching printable pair of
         // enclosing bytes.
         if (segment[0] == segment[^1] && segment[0] is >= 33 and <= 126)
-            candidates.Add(Encoding.ASCII.GetString(segment, 1, segment.Length - 2));
+            candidates.Add(Encoding.Latin1.GetString(segment, 1, segment.Length - 2));
 
         // Null padded image records also occur in some source files.
         foreach (string candidate in candidates)

@@ -32,7 +32,8 @@ internal static class WordStarStyleLibrary
     public static IReadOnlyDictionary<int, WordStarParagraphStyle> Parse(byte[] file, uint pointer)
     {
         var styles = new Dictionary<int, WordStarParagraphStyle>();
-        if (pointer == 0 || pointer >= file.Length)
+        // The header fields run to pointer + 12.
+        if (pointer == 0 || pointer >= file.Length - 12)
             return styles;
         if (file[pointer] != 0x1A)
             return styles;
@@ -46,7 +47,7 @@ internal static class WordStarStyleLibrary
 
         int sectionLength = ReadU16(file, (int)pointer + 7);
         // ReadStyle reads fixed offsets up to +95, so shorter records are rejected outright.
-        if (sectionLength < 90)
+        if (sectionLength < 96)
             return styles;
 
         uint directory = ReadU32(file, (int)pointer + 9);
