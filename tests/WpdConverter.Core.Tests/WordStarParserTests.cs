@@ -53,7 +53,7 @@ public class WordStarParserTests
         string html = File.ReadAllText(outputs[1].Item2);
         Assert.Contains("<strong>bold</strong>", html);
         Assert.Contains("@page{size:8.5in 11in;margin:1in 1in 1.333in 1in;}", html);
-        Assert.Contains("font-family:'Times New Roman'", html);
+        Assert.Contains("font-family:&#39;Times New Roman&#39;", html);
         Assert.Contains("<div style=\"page-break-before:always\"></div>", html);
         Assert.Contains("<img class=\"ws-graphic\"", html);
         Assert.Contains("**bold**", File.ReadAllText(outputs[2].Item2));
@@ -207,6 +207,29 @@ public class WordStarParserTests
         Assert.Empty(doc.FooterLines);
         Assert.Equal(["odd #"], doc.OddFooterLines);
         Assert.Equal(["even"], doc.EvenFooterLines);
+    }
+
+    [Fact]
+    public void Writers_KeepRunningLinesOnEvenPagesTableColumnsAndRunSizes()
+    {
+        using var folder = new TempFolder();
+        var doc = ParseBytes(folder, Join(
+            ".HE Joe's page #\r\n.H1 EVEN even side\r\n.UL on\r\n",
+            "Plain ", Sequence(0x01, 5, 0, 0x90, 0x01), "Big", Sequence(0x01, 5, 0, 0, 0), " small\r\n",
+            "| Name | Age | City |\r\n| Ann |  | Oslo |\r\n"));
+        string docx = Path.Combine(folder.Path, "out.docx"), odt = Path.Combine(folder.Path, "out.odt");
+        WordStarWriters.WriteDocx(doc, docx);
+        WordStarWriters.WriteOdt(doc, odt);
+
+        string html = WordStarWriters.ToHtml(doc);
+        Assert.Contains("<p>Joe&#39;s page <span class=\"ws-page-number\"></span></p>", html);
+        Assert.Contains("<tr><td>Ann</td><td></td><td>Oslo</td></tr>", html);
+        string rtf = WordStarWriters.ToRtf(doc);
+        Assert.DoesNotContain("\\ulw", rtf);
+        Assert.Contains("Big\\cf0 \\fs24 \\f0  small", rtf);
+        // The even-page header keeps the all-pages line in both DOCX parts and ODT's header-left.
+        Assert.All(["word/header1.xml", "word/header2.xml"], part => Assert.Contains("Joe's page", ZipEntry(docx, part)));
+        Assert.Matches("<style:header-left>.*Joe.s page.*even side", ZipEntry(odt, "styles.xml"));
     }
 
     [Fact]

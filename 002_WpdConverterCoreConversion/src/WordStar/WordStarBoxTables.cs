@@ -107,13 +107,13 @@ internal static class WordStarBoxTables
             .Replace('╫', '|')
             .Replace('╬', '|');
 
-        var parts = normalized.Split('|');
+        // Only the outer borders are trimmed, so a blank cell between two borders keeps its column.
+        var parts = normalized.Trim().Trim('|').Split('|');
         var cells = new List<Cell>();
         foreach (var raw in parts)
         {
             var text = raw.Trim();
-            if (text.Length == 0) continue;
-            if (IsBorderOnly(text)) continue;
+            if (text.Length > 0 && IsBorderOnly(text)) continue;
             cells.Add(new Cell(text, false));
         }
         return cells;

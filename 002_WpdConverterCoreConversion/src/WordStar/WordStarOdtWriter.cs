@@ -290,8 +290,8 @@ internal static class WordStarOdtWriter
 
     private static string BuildStyles(WordStarDocument doc, PdfPageSetup pdf, OdtStyles styles)
     {
-        // Odd-page lines are added to the ordinary header, while even-page lines go separately to
-        // header-left further down.
+        // Odd-page lines are added to the ordinary header, while even-page lines go with the
+        // all-pages lines to header-left further down.
         string[] headerLines = WordStarWriters.AllHeaderLines(doc).Concat(doc.OddHeaderLines).ToArray();
         string[] footerLines = WordStarWriters.AllFooterLines(doc).Concat(doc.OddFooterLines).ToArray();
         bool headers = headerLines.Length > 0 || doc.EvenHeaderLines.Count > 0;
@@ -344,9 +344,9 @@ internal static class WordStarOdtWriter
 
         sb.Append("<office:master-styles><style:master-page style:name=\"").Append(BodyMasterPage).Append("\" style:page-layout-name=\"pm1\">");
         AppendRunningLines(sb, "header", "WSHeader", headerLines);
-        AppendRunningLines(sb, "header-left", "WSHeader", doc.EvenHeaderLines);
+        AppendRunningLines(sb, "header-left", "WSHeader", WordStarWriters.AllHeaderLines(doc).Concat(doc.EvenHeaderLines).ToArray());
         AppendRunningLines(sb, "footer", "WSFooter", footerLines);
-        AppendRunningLines(sb, "footer-left", "WSFooter", doc.EvenFooterLines);
+        AppendRunningLines(sb, "footer-left", "WSFooter", WordStarWriters.AllFooterLines(doc).Concat(doc.EvenFooterLines).ToArray());
         sb.Append("</style:master-page>");
         // The contents master page uses the same layout but defines no header or footer regions.
         sb.Append("<style:master-page style:name=\"").Append(ContentsMasterPage).Append("\" style:page-layout-name=\"pm1\"/>");

@@ -291,9 +291,9 @@ internal static class WordStarWriters
                 .Append(Math.Max(120, (int)(doc.Page.ColumnGutterInches * 1440)));
         if (doc.Page.LineNumbering)
             sb.Append("\\linemod1\\linex360\\linerestart");
+        // Continuous underline needs nothing here: each underlined run's \ul already underlines
+        // the spaces between its words.
         sb.Append("\\pard\\plain\\f0\\fs24 ");
-        if (doc.Page.ContinuousUnderline)
-            sb.Append("\\ulw ");
         AppendRtfHeaderFooter(sb, "header", AllHeaderLines(doc), doc.HeaderAlignment, doc.HeaderStyle, fonts);
         AppendRtfHeaderFooter(sb, "headerr", doc.OddHeaderLines, doc.HeaderAlignment, doc.HeaderStyle, fonts);
         AppendRtfHeaderFooter(sb, "headerl", doc.EvenHeaderLines, doc.HeaderAlignment, doc.HeaderStyle, fonts);
@@ -458,14 +458,17 @@ internal static class WordStarWriters
         }));
         main.AddNewPart<DocumentSettingsPart>().Settings = documentSettings;
 
-        // The default header holds the all-pages lines plus the odd-page lines. When even/odd
-        // headers are on, Word uses the default header for odd pages.
+        // The default header holds the all-pages lines plus the odd-page lines, and the even header
+        // the all-pages lines plus the even-page lines. When even/odd headers are on, Word uses the
+        // default header for odd pages.
         AddDocxHeader(main, bodySection, HeaderFooterValues.Default,
             AllHeaderLines(doc).Concat(doc.OddHeaderLines).ToArray(), doc.HeaderAlignment, doc.HeaderStyle);
-        AddDocxHeader(main, bodySection, HeaderFooterValues.Even, doc.EvenHeaderLines, doc.HeaderAlignment, doc.HeaderStyle);
+        AddDocxHeader(main, bodySection, HeaderFooterValues.Even,
+            AllHeaderLines(doc).Concat(doc.EvenHeaderLines).ToArray(), doc.HeaderAlignment, doc.HeaderStyle);
         AddDocxFooter(main, bodySection, HeaderFooterValues.Default,
             AllFooterLines(doc).Concat(doc.OddFooterLines).ToArray(), doc.FooterAlignment, doc.FooterStyle);
-        AddDocxFooter(main, bodySection, HeaderFooterValues.Even, doc.EvenFooterLines, doc.FooterAlignment, doc.FooterStyle);
+        AddDocxFooter(main, bodySection, HeaderFooterValues.Even,
+            AllFooterLines(doc).Concat(doc.EvenFooterLines).ToArray(), doc.FooterAlignment, doc.FooterStyle);
         if (doc.Footnotes.Count > 0)
         {
             var footnotes = main.AddNewPart<FootnotesPart>();
@@ -693,7 +696,7 @@ internal static class WordStarWriters
         if (!string.IsNullOrEmpty(run.ColorHex))
             styles.Add("color:" + run.ColorHex);
         if (styles.Count > 0)
-            t = "<span style=\"" + string.Join(";", styles) + "\">" + t + "</span>";
+            t = "<span style=\"" + WebUtility.HtmlEncode(string.Join(";", styles)) + "\">" + t + "</span>";
         return t;
     }
 
@@ -949,7 +952,7 @@ internal static class WordStarWriters
     }
 
     private static string HtmlRunningLine(string line) =>
-        WebUtility.HtmlEncode(line).Replace("#", "<span class=\"ws-page-number\"></span>");
+        string.Join("<span class=\"ws-page-number\"></span>", line.Split('#').Select(WebUtility.HtmlEncode));
 
     private static string HtmlParagraphStyle(WordStarParagraph para, WordStarPageSetup page)
     {
@@ -1257,8 +1260,9 @@ internal static class WordStarWriters
         if (run.Italic || run.MissingGraphic) sb.Append("\\i0 ");
         if (run.Bold) sb.Append("\\b0 ");
         // \cf0 goes back to the auto colour after every run, so the next run never inherits this
-        // run's colour.
+        // run's colour; a sized run goes back to the paragraph's size (\fs20 in a boxed one).
         sb.Append("\\cf0 ");
+        if (run.FontSizePt is > 0) sb.Append(mono ? "\\fs20 " : "\\fs24 ");
     }
 
     private static void AppendRtfRunningLine(StringBuilder sb, string line)
