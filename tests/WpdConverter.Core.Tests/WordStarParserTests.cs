@@ -227,7 +227,8 @@ public class WordStarParserTests
         string rtf = WordStarWriters.ToRtf(doc);
         Assert.DoesNotContain("\\ulw", rtf);
         Assert.Contains("Big\\cf0 \\fs24 \\f0  small", rtf);
-        // The even-page header keeps the all-pages line in both DOCX parts and ODT's header-left.
+        // The even-page header keeps the all-pages line in RTF, both DOCX parts and ODT's header-left.
+        Assert.Matches(@"\{\\headerl.*Joe's page.*even side", rtf);
         Assert.All(["word/header1.xml", "word/header2.xml"], part => Assert.Contains("Joe's page", ZipEntry(docx, part)));
         Assert.Matches("<style:header-left>.*Joe.s page.*even side", ZipEntry(odt, "styles.xml"));
     }

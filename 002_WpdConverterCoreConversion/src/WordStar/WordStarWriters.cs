@@ -296,10 +296,10 @@ internal static class WordStarWriters
         sb.Append("\\pard\\plain\\f0\\fs24 ");
         AppendRtfHeaderFooter(sb, "header", AllHeaderLines(doc), doc.HeaderAlignment, doc.HeaderStyle, fonts);
         AppendRtfHeaderFooter(sb, "headerr", doc.OddHeaderLines, doc.HeaderAlignment, doc.HeaderStyle, fonts);
-        AppendRtfHeaderFooter(sb, "headerl", doc.EvenHeaderLines, doc.HeaderAlignment, doc.HeaderStyle, fonts);
+        AppendRtfHeaderFooter(sb, "headerl", AllHeaderLines(doc).Concat(doc.EvenHeaderLines).ToArray(), doc.HeaderAlignment, doc.HeaderStyle, fonts);
         AppendRtfHeaderFooter(sb, "footer", AllFooterLines(doc), doc.FooterAlignment, doc.FooterStyle, fonts);
         AppendRtfHeaderFooter(sb, "footerr", doc.OddFooterLines, doc.FooterAlignment, doc.FooterStyle, fonts);
-        AppendRtfHeaderFooter(sb, "footerl", doc.EvenFooterLines, doc.FooterAlignment, doc.FooterStyle, fonts);
+        AppendRtfHeaderFooter(sb, "footerl", AllFooterLines(doc).Concat(doc.EvenFooterLines).ToArray(), doc.FooterAlignment, doc.FooterStyle, fonts);
         for (var i = 0; i < doc.Paragraphs.Count; i++)
         {
             var para = doc.Paragraphs[i];
