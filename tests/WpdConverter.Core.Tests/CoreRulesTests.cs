@@ -164,32 +164,8 @@ public class CoreRulesTests
     [Fact]
     public void PixPalette_TakesItsScaleFromTheHeadersRedBitDepth()
     {
-        // Four items: header (32 bytes), palette (two entries), tile table, one 8 x 1 tile.
-        var pix = new byte[85];
-        void U16(int at, int value) { pix[at] = (byte)value; pix[at + 1] = (byte)(value >> 8); }
-        void Item(int index, int id, int size, int offset)
-        {
-            U16(4 + index * 8, id);
-            U16(6 + index * 8, size);
-            BitConverter.GetBytes(offset).CopyTo(pix, 8 + index * 8);
-        }
-        U16(0, pix.Length);
-        U16(2, 4);
-        Item(0, 0, 32, 36);
-        Item(1, 1, 8, 68);
-        Item(2, 2, 8, 76);
-        Item(3, 0x8000, 1, 84);
-        pix[36 + 1] = 1; // bitmap
-        U16(36 + 18, 8);
-        U16(36 + 20, 1);
-        pix[36 + 22] = 1; // one plane
-        pix[36 + 25] = pix[36 + 27] = pix[36 + 28] = 6; // 6-bit blue, red, green; no intensity bits
-        new byte[] { 0, 5, 5, 5, 0, 10, 10, 10 }.CopyTo(pix, 68); // two dark entries
-        U16(76, 1); // tile rows
-        U16(78, 8); // tile width in pixels
-        U16(80, 1);
-        U16(82, 1);
-        pix[84] = 0b0101_0101;
+        // One plane, 6-bit colour depths, two dark entries and an 8 x 1 tile.
+        var pix = Pix(1, 1, 6, [0, 5, 5, 5, 0, 10, 10, 10], [0b0101_0101]);
 
         Assert.True(InsetPixDecoder.TryDecode(pix, out byte[] png, out int width, out int height));
         using var image = new Bitmap(new MemoryStream(png));
@@ -203,8 +179,22 @@ public class CoreRulesTests
     public void PixTiles_OnTheBottomEdgeKeepEachPlanesWholeData()
     {
         // An 8 x 1 image in one 8 x 2 tile with two planes: the second plane's data starts after
-        // both rows of the first.
-        var pix = new byte[96];
+        // both rows of the first. Palette entry 2 is red; plane 0 is all clear, plane 1 all set.
+        var pix = Pix(2, 2, 8, [0, 0, 0, 0, 0, 0, 0, 0, 0, 255, 0, 0, 0, 0, 0, 0], [0x00, 0x00, 0xFF, 0x00]);
+
+        Assert.True(InsetPixDecoder.TryDecode(pix, out byte[] png, out _, out _));
+        using var image = new Bitmap(new MemoryStream(png));
+        Assert.Equal(255, image.GetPixel(7, 0).R);
+    }
+
+    /// <summary>
+    /// An 8 x 1 PIX bitmap with four items: header (32 bytes), palette, tile table and one tile
+    /// 8 pixels wide and <paramref name="tileRows"/> rows high. No intensity bits.
+    /// </summary>
+    private static byte[] Pix(int planes, int tileRows, byte colourBits, byte[] palette, byte[] tile)
+    {
+        int table = 68 + palette.Length, tileAt = table + 8;
+        var pix = new byte[tileAt + tile.Length];
         void U16(int at, int value) { pix[at] = (byte)value; pix[at + 1] = (byte)(value >> 8); }
         void Item(int index, int id, int size, int offset)
         {
@@ -215,23 +205,20 @@ public class CoreRulesTests
         U16(0, pix.Length);
         U16(2, 4);
         Item(0, 0, 32, 36);
-        Item(1, 1, 16, 68);
-        Item(2, 2, 8, 84);
-        Item(3, 0x8000, 4, 92);
+        Item(1, 1, palette.Length, 68);
+        Item(2, 2, 8, table);
+        Item(3, 0x8000, tile.Length, tileAt);
         pix[36 + 1] = 1; // bitmap
         U16(36 + 18, 8);
         U16(36 + 20, 1);
-        pix[36 + 22] = 2; // two planes
-        pix[36 + 27] = 8;
-        pix[68 + 8 + 1] = 255; // entry 2 is red
-        U16(84, 2); // tile rows
-        U16(86, 8); // tile width in pixels
-        U16(88, 1);
-        U16(90, 1);
-        new byte[] { 0x00, 0x00, 0xFF, 0x00 }.CopyTo(pix, 92); // plane 0 all clear, plane 1 all set
-
-        Assert.True(InsetPixDecoder.TryDecode(pix, out byte[] png, out _, out _));
-        using var image = new Bitmap(new MemoryStream(png));
-        Assert.Equal(255, image.GetPixel(7, 0).R);
+        pix[36 + 22] = (byte)planes;
+        pix[36 + 25] = pix[36 + 27] = pix[36 + 28] = colourBits; // blue, red, green
+        palette.CopyTo(pix, 68);
+        U16(table, tileRows);
+        U16(table + 2, 8); // tile width in pixels
+        U16(table + 4, 1);
+        U16(table + 6, 1);
+        tile.CopyTo(pix, tileAt);
+        return pix;
     }
 }
