@@ -82,58 +82,58 @@ internal static class InsetPixDecoder
             return false;
         }
 
-        var mode = header.offset;
+        var headerOffset = header.offset;
         // The header fields are read at offsets up to +28 from this position, so a full 32 bytes
         // must lie inside the file.
-        if (mode < 0 || mode + 32 > file.Length)
+        if (headerOffset < 0 || headerOffset + 32 > file.Length)
         {
             return false;
         }
 
         // byte@+1: bit0 = bitmap, otherwise character cells.
-        if ((file[mode + 1] & 0x01) == 0)
+        if ((file[headerOffset + 1] & 0x01) == 0)
         {
-            return TryDecodeAlphanumeric(file, items, mode, dataItem, out png, out width, out height);
+            return TryDecodeAlphanumeric(file, items, headerOffset, dataItem, out png, out width, out height);
         }
 
-        width = ReadU16(file, mode + 18);
-        height = ReadU16(file, mode + 20);
+        width = ReadU16(file, headerOffset + 18);
+        height = ReadU16(file, headerOffset + 20);
         // A plane count of 0 is treated as 1. The palette size is capped at 2^8 = 256 entries.
-        var bitPlanes = Math.Max(1, (int)file[mode + 22]);
+        var bitPlanes = Math.Max(1, (int)file[headerOffset + 22]);
         // These bounds limit the pixel buffer to at most 16000 × 16000 ints.
         if (width <= 0 || height <= 0 || width > 16000 || height > 16000)
         {
             return false;
         }
 
-        var intensBits = file[mode + 26];
-        var redBits = file[mode + 27];
-        var greenBits = file[mode + 28];
-        var blueBits = file[mode + 25];
+        var intensBits = file[headerOffset + 26];
+        var redBits = file[headerOffset + 27];
+        var greenBits = file[headerOffset + 28];
+        var blueBits = file[headerOffset + 25];
         var palette = BuildPalette(file, items, 1 << Math.Min(8, bitPlanes), intensBits, redBits, greenBits, blueBits);
 
         // Tile table header, followed by the tiles keyed 0x8000 | index.
-        var t = dataItem.offset;
-        if (t < 0 || t + 8 > file.Length)
+        var tileTableOffset = dataItem.offset;
+        if (tileTableOffset < 0 || tileTableOffset + 8 > file.Length)
         {
             return false;
         }
 
-        var tileW = ReadU16(file, t);
-        var tileH = ReadU16(file, t + 2);
-        var rows = ReadU16(file, t + 4);
-        var cols = ReadU16(file, t + 6);
-        if (tileW == 0 || tileH == 0 || cols == 0 || rows == 0)
+        var tileHeight = ReadU16(file, tileTableOffset);
+        var tileWidth = ReadU16(file, tileTableOffset + 2);
+        var rows = ReadU16(file, tileTableOffset + 4);
+        var cols = ReadU16(file, tileTableOffset + 6);
+        if (tileHeight == 0 || tileWidth == 0 || cols == 0 || rows == 0)
         {
             return false;
         }
 
-        if ((tileH % 8) != 0)
+        if ((tileWidth % 8) != 0)
         {
             return false;
         }
-        // Each tile row is packed 8 pixels per byte. A tile dimension of 64 gives 8 bytes per row.
-        var bytesPerRow = tileH / 8;
+        // Each tile row is packed 8 pixels per byte. A tile width of 64 gives 8 bytes per row.
+        var bytesPerRow = tileWidth / 8;
         var pixels = new int[width * height];
         // Pixels under missing or undecodable tiles keep palette entry 0.
         Array.Fill(pixels, palette[0]);
@@ -144,25 +144,25 @@ internal static class InsetPixDecoder
                 // Tiles are numbered row-major. With 3 columns, the tile at row 1, column 2 is
                 // item 0x8000 | 5.
                 var tileKey = 32768 | (y * cols + x);
-                if (!items.TryGetValue(tileKey, out var td) || td.offset < 0
-                    || td.size <= 0 || td.offset + td.size > file.Length)
+                if (!items.TryGetValue(tileKey, out var tileEntry) || tileEntry.offset < 0
+                    || tileEntry.size <= 0 || tileEntry.offset + tileEntry.size > file.Length)
                 {
                     // A tile missing from the table or lying out of bounds is skipped rather than
                     // failing the image.
                     continue;
                 }
 
-                var originX = x * tileH;
-                var originY = y * tileW;
+                var originX = x * tileWidth;
+                var originY = y * tileHeight;
                 // Tiles on the bottom edge are stored whole, plane after plane, so every row is
                 // decoded and only the rows that fall inside the image are drawn.
-                var visibleRows = Math.Min(tileW, height - originY);
+                var visibleRows = Math.Min(tileHeight, height - originY);
                 if (originX >= width || visibleRows <= 0)
                 {
                     continue;
                 }
-                var tile = DecompressTile(file.AsSpan(td.offset, td.size),
-                    bytesPerRow, tileW, bitPlanes);
+                var tile = DecompressTile(file.AsSpan(tileEntry.offset, tileEntry.size),
+                    bytesPerRow, tileHeight, bitPlanes);
                 if (tile != null)
                 {
                     BlitTile(pixels, width, height, tile, bytesPerRow, visibleRows,
@@ -199,7 +199,7 @@ internal static class InsetPixDecoder
         // Full-scale block: 3->3, 4..15 ->15, 16..63 ->63, else 255.
         // Bit-depth override from the header.
         var entryCount = Math.Min(palette.Length, paletteItem.size / 4);
-        var raw = new (byte inten, byte b1, byte b2, byte b3)[entryCount];
+        var raw = new (byte intensity, byte red, byte green, byte blue)[entryCount];
         var maxComponent = 0;
         for (var i = 0; i < entryCount; i++)
         {
@@ -211,7 +211,7 @@ internal static class InsetPixDecoder
                 break;
             }
             raw[i] = (file[o], file[o + 1], file[o + 2], file[o + 3]);
-            maxComponent = Math.Max(maxComponent, Math.Max(raw[i].b1, Math.Max(raw[i].b2, raw[i].b3)));
+            maxComponent = Math.Max(maxComponent, Math.Max(raw[i].red, Math.Max(raw[i].green, raw[i].blue)));
         }
 
         // The largest component picks the full-scale value. A maximum of 40 gives a scale of 63,
@@ -225,14 +225,14 @@ internal static class InsetPixDecoder
 
         for (var i = 0; i < entryCount; i++)
         {
-            var r = ScaleComponent(raw[i].b1, scale);
-            var g = ScaleComponent(raw[i].b2, scale);
-            var b = ScaleComponent(raw[i].b3, scale);
-            if (r == 0 && g == 0 && b == 0 && raw[i].inten > 0)
+            var r = ScaleComponent(raw[i].red, scale);
+            var g = ScaleComponent(raw[i].green, scale);
+            var b = ScaleComponent(raw[i].blue, scale);
+            if (r == 0 && g == 0 && b == 0 && raw[i].intensity > 0)
             {
                 // All color bytes are zero but the intensity is set: use the
                 // intensity as a flat gray.
-                var gray = ScaleComponent(raw[i].inten, scale);
+                var gray = ScaleComponent(raw[i].intensity, scale);
                 b = gray;
                 g = gray;
                 r = gray;
@@ -376,14 +376,14 @@ internal static class InsetPixDecoder
     }
 
     private static bool TryDecodeAlphanumeric(byte[] file,
-        System.Collections.Generic.Dictionary<int, (int size, int offset)> items, int mode, (int size, int offset) tileItem,
+        System.Collections.Generic.Dictionary<int, (int size, int offset)> items, int headerOffset, (int size, int offset) dataItem,
         out byte[] png, out int width, out int height)
     {
         png = Array.Empty<byte>();
         width = height = 0;
-        var dims = ReadU16(file, mode + 18);
-        var heightChars = ReadU16(file, mode + 20);
-        if (dims <= 0 || dims > 132 || heightChars <= 0 || heightChars > 66)
+        var widthChars = ReadU16(file, headerOffset + 18);
+        var heightChars = ReadU16(file, headerOffset + 20);
+        if (widthChars <= 0 || widthChars > 132 || heightChars <= 0 || heightChars > 66)
         {
             return false;
         }
@@ -393,10 +393,10 @@ internal static class InsetPixDecoder
         {
             // With no run item, the text is taken from after the 8-byte data item header. At least
             // one full row of characters must be present.
-            if (tileItem.offset < 0 || tileItem.offset + 8 > file.Length) return false;
-            var textOffset = tileItem.offset + 8;
-            var count = Math.Min(dims * heightChars, file.Length - textOffset);
-            if (count < dims) return false;
+            if (dataItem.offset < 0 || dataItem.offset + 8 > file.Length) return false;
+            var textOffset = dataItem.offset + 8;
+            var count = Math.Min(widthChars * heightChars, file.Length - textOffset);
+            if (count < widthChars) return false;
             run = (count, textOffset);
         }
 
@@ -405,7 +405,7 @@ internal static class InsetPixDecoder
         var dosFontEncoding = System.Text.Encoding.GetEncoding(437);
         // Each cell is 8 × 16 pixels, so an 80 × 25 grid renders as 640 × 400.
         const int cellW = 8, cellH = 16;
-        width = dims * cellW;
+        width = widthChars * cellW;
         height = heightChars * cellH;
         using var bitmap = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using var g = System.Drawing.Graphics.FromImage(bitmap);
@@ -414,9 +414,9 @@ internal static class InsetPixDecoder
         using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
         for (var row = 0; row < heightChars; row++)
         {
-            for (var col = 0; col < dims; col++)
+            for (var col = 0; col < widthChars; col++)
             {
-                var index = row * dims + col;
+                var index = row * widthChars + col;
                 // A short run ends the current row. The remaining cells stay blank.
                 if (index >= run.size) break;
                 var code = file[run.offset + index];

@@ -283,7 +283,7 @@ public sealed class WordStarTabStop
     public char? Leader { get; init; }
 }
 
-/// <summary>Paper, margins, and running header/footer defaults (PDF + PageWise sizing).</summary>
+/// <summary>Paper, margins, and running header/footer defaults (the page size that every writer uses).</summary>
 public sealed class WordStarPageSetup
 {
     public int PageLengthLines { get; init; } = 66;

@@ -97,16 +97,8 @@ internal static class WordStarGraphicResolver
             Add(stem + ".PIX");
         }
 
-        if (string.IsNullOrEmpty(ext) || ext.Equals(".pi", StringComparison.OrdinalIgnoreCase))
-        {
-            foreach (var e in RasterExtensions)
-                Add(stem + e);
-        }
-        else
-        {
-            foreach (var e in RasterExtensions)
-                Add(stem + e);
-        }
+        foreach (var e in RasterExtensions)
+            Add(stem + e);
 
         return seen;
     }

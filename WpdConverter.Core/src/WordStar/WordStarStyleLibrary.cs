@@ -96,7 +96,7 @@ internal static class WordStarStyleLibrary
     private static WordStarParagraphStyle ReadStyle(byte[] file, uint offset, string name)
     {
         int position = (int)offset;
-        int lineHeight = ReadI16(file, position + 2);
+        int fontHeight = ReadI16(file, position + 2);
         int typestyle = ReadU16(file, position + 4);
         sbyte alignment = (sbyte)file[position + 86];
         sbyte lineSpacing = (sbyte)file[position + 90];
@@ -126,8 +126,8 @@ internal static class WordStarStyleLibrary
         return new WordStarParagraphStyle
         {
             Name = name,
-            FontFamily = lineHeight == -1 ? null : WordStarFonts.FamilyFromTypestyle(typestyle),
-            FontSizePt = lineHeight > 0 ? WordStarFonts.SizePtFromHeightVmi(lineHeight) : null,
+            FontFamily = fontHeight == -1 ? null : WordStarFonts.FamilyFromTypestyle(typestyle),
+            FontSizePt = fontHeight > 0 ? WordStarFonts.SizePtFromHeightVmi(fontHeight) : null,
             Alignment = alignment switch
             {
                 0 => WordStarAlignment.Left,

@@ -37,12 +37,12 @@ internal static class WordStarWindowsParser
             // A leading 0x1D block stores a 16-bit length that must be echoed just before a
             // closing 0x1D; e.g. length 5 puts the closing byte at index 7.
             int hintLength = bytes[1] | (bytes[2] << 8);
-            int sosl = hintLength + 3;
-            if (sosl >= 8
-                && sosl <= bytes.Length
-                && bytes[sosl - 1] == 0x1D
-                && bytes[sosl - 3] == bytes[1]
-                && bytes[sosl - 2] == bytes[2])
+            int blockLength = hintLength + 3;
+            if (blockLength >= 8
+                && blockLength <= bytes.Length
+                && bytes[blockLength - 1] == 0x1D
+                && bytes[blockLength - 3] == bytes[1]
+                && bytes[blockLength - 2] == bytes[2])
                 return true;
         }
 
@@ -125,8 +125,7 @@ internal static class WordStarWindowsParser
         Encoding latin = Encoding.GetEncoding(1252);
         var chunks = new List<string>();
 
-        int start = 0;
-        CollectBannerSkip(bytes, out start);
+        SkipBannerLine(bytes, out int start);
         CollectCp1252Runs(bytes, start, latin, chunks);
         CollectUtf16Runs(bytes, start, chunks);
         CollectLengthPrefixed(bytes, start, latin, chunks);
@@ -178,7 +177,7 @@ internal static class WordStarWindowsParser
         return fallback;
     }
 
-    private static void CollectBannerSkip(byte[] bytes, out int start)
+    private static void SkipBannerLine(byte[] bytes, out int start)
     {
         start = 0;
         if (!LooksLikeWindowsHeader(bytes))
@@ -264,8 +263,7 @@ internal static class WordStarWindowsParser
             int printable = 0;
             foreach (byte b in span)
             {
-                bool ok = IsLatinPrintable(b) || b is 0x09 or 0x0A or 0x0D;
-                if (ok)
+                if (IsLatinPrintable(b) || b is 0x09 or 0x0A or 0x0D)
                     printable++;
             }
             // At least 90% of the bytes must be printable, e.g. 9 of 10.
@@ -291,7 +289,7 @@ internal static class WordStarWindowsParser
         var sb = new StringBuilder(text.Length);
         foreach (char ch in text)
         {
-            if (ch is '\t' or '\n' or '\r' || char.IsControl(ch) == false)
+            if (ch is '\t' or '\n' or '\r' || !char.IsControl(ch))
                 sb.Append(ch);
         }
         return sb.ToString().Trim();
