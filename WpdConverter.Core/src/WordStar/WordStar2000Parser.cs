@@ -18,18 +18,16 @@ namespace WpdConverter.Core.Conversion.WordStar;
 /// </summary>
 public static class WordStar2000Parser
 {
-    private const byte Marker = 0x7F;
+    private const byte SegmentSeparator = 0x7F;
 
     // The main text stream is segmented by toggle codes: 02/04/06 bold,
     // 05/13 underline, 19 italic, 18 strikeout, 14/16 super-/subscript.
     // 03 is a soft break and is read as a space rather than a text style.
     private const byte SoftBreak = 0x03;
-    private const byte Emphasis = 0x05;
-    private const byte Heading = 0x06;
 
     public static bool LooksLike(ReadOnlySpan<byte> bytes)
         // First byte is DEL, followed immediately by the WordStar 2000 tag.
-        => bytes.Length >= 8 && bytes[0] == Marker && bytes[1] == (byte)' ' &&
+        => bytes.Length >= 8 && bytes[0] == SegmentSeparator && bytes[1] == (byte)' ' &&
            bytes[2] == (byte)'W' && bytes[3] == (byte)'S' && bytes[4] == (byte)'2' &&
            bytes[5] == (byte)'0' && bytes[6] == (byte)'0' && bytes[7] == (byte)'0';
 
@@ -88,8 +86,7 @@ public static class WordStar2000Parser
                     ref italic,
                     ref strikeout,
                     ref superscript,
-                    ref subscript,
-                    ref fontSize);
+                    ref subscript);
                 continue;
             }
             // Order matters: rulers, running lines, graphics and page setup are tried before the
@@ -165,7 +162,7 @@ public static class WordStar2000Parser
                         // An LF followed, after any tabs or spaces, by a lowercase letter joins
                         // the lines with one space unless the text so far ends in '.', '!', '?' or
                         // ':'; so "the\n  cat" becomes "the cat".
-                        if (sentenceContinuesAfterFormatting && !EndsSentence(ref runs, ref text))
+                        if (sentenceContinuesAfterFormatting && !EndsSentence(runs, text))
                         {
                             AddSpace();
                             // Set to next - 1 so the loop increment lands on the letter and the
@@ -209,7 +206,7 @@ public static class WordStar2000Parser
                     }
                     wrapAcross = false;
                     if (b >= (byte)'a' && b <= (byte)'z' &&
-                        !EndsSentence(ref runs, ref text))
+                        !EndsSentence(runs, text))
                     {
                         heldIndent.Clear();
                         AddSpace();
@@ -228,12 +225,11 @@ public static class WordStar2000Parser
 
         // Flushes the text and runs still held after the last segment.
         FlushParagraph();
-        var setup = page.ToSetup();
         return new WordStarDocument
         {
             Era = WordStarEra.WordStar2000,
             HeaderNote = "WordStar 2000",
-            Page = setup,
+            Page = page.ToSetup(),
             Paragraphs = paragraphs,
             HeaderLines = headerLines,
             FooterLines = footerLines,
@@ -315,16 +311,13 @@ public static class WordStar2000Parser
         ref bool italic,
         ref bool strikeout,
         ref bool superscript,
-        ref bool subscript,
-        ref double? fontSize)
+        ref bool subscript)
     {
         switch (code)
         {
-            case 0x06:
-                bold = !bold;
-                break;
             case 0x02:
             case 0x04:
+            case 0x06:
                 bold = !bold;
                 break;
             case 0x05:
@@ -343,7 +336,7 @@ public static class WordStar2000Parser
             case 0x16:
                 subscript = !subscript;
                 break;
-            case 0x03:
+            case SoftBreak:
             case 0x15:
             case 0x17:
                 break;
@@ -450,9 +443,9 @@ public static class WordStar2000Parser
             case '{':
                 // The last number in the record is taken as the header margin, and only 0 to 20
                 // lines are accepted.
-                int height = values[^1];
-                if (height is >= 0 and <= 20)
-                    page.HeaderMarginLines = height;
+                int headerMargin = values[^1];
+                if (headerMargin is >= 0 and <= 20)
+                    page.HeaderMarginLines = headerMargin;
                 break;
             case '`':
                 // Footer placement is read and ignored.
@@ -468,7 +461,7 @@ public static class WordStar2000Parser
         if (segment.Length < 6 || segment[0] != (byte)'[')
             return false;
 
-        int operator1 = -1;
+        int openerIndex = -1;
         // The search stops one byte short of the end so segment[i + 1] stays in range, and it only
         // looks at bytes 1 to 7 for the 0x01 'A' opener.
         int limit = Math.Min(segment.Length - 1, 8);
@@ -476,15 +469,15 @@ public static class WordStar2000Parser
         {
             if (segment[i] == 0x01 && segment[i + 1] == (byte)'A')
             {
-                operator1 = i;
+                openerIndex = i;
                 break;
             }
         }
-        if (operator1 < 0)
+        if (openerIndex < 0)
             return false;
 
         var positions = new List<int>();
-        for (int i = operator1 + 2; i + 1 < segment.Length; i++)
+        for (int i = openerIndex + 2; i + 1 < segment.Length; i++)
         {
             if (segment[i] != 0x01 || segment[i + 1] >= 128)
                 continue;
@@ -553,7 +546,7 @@ public static class WordStar2000Parser
         // leading or trailing separator produces an empty segment.
         for (int i = 0; i <= bytes.Length; i++)
         {
-            if (i == bytes.Length || bytes[i] == Marker)
+            if (i == bytes.Length || bytes[i] == SegmentSeparator)
             {
                 int length = i - start;
                 var segment = new byte[length];
@@ -631,9 +624,9 @@ public static class WordStar2000Parser
         }
 
         byte code = segment[0];
-        bool header1 = code is (byte)'.' or (byte)'H';
-        bool footer1 = code is (byte)'/' or (byte)'F';
-        if (!header1 && !footer1)
+        bool isHeader = code is (byte)'.' or (byte)'H';
+        bool isFooter = code is (byte)'/' or (byte)'F';
+        if (!isHeader && !isFooter)
             return false;
 
         // F and H records count only when their interior holds a letter.
@@ -663,7 +656,7 @@ public static class WordStar2000Parser
         if (values.Count == 0)
             return false;
 
-        header = header1;
+        header = isHeader;
         text = string.Join("\n", values);
         return true;
     }
@@ -724,13 +717,13 @@ public static class WordStar2000Parser
             }
             // When the file cannot be loaded, a bracketed placeholder is emitted with the bare
             // file name, or "graphic" when the name ends in a separator.
-            var short8_3 = Path.GetFileName(name.Replace('/', '\\'));
-            if (string.IsNullOrEmpty(short8_3))
-                short8_3 = "graphic";
+            var bareName = Path.GetFileName(name.Replace('/', '\\'));
+            if (string.IsNullOrEmpty(bareName))
+                bareName = "graphic";
             run = new WordStarRun
             {
-                Text = "[" + short8_3 + "]",
-                ImageName = short8_3,
+                Text = "[" + bareName + "]",
+                ImageName = bareName,
                 MissingGraphic = true
             };
             return true;
@@ -974,8 +967,8 @@ public static class WordStar2000Parser
     /// buffer first and the already-committed runs after it.
     /// </summary>
     private static bool EndsSentence(
-        ref List<WordStarRun> runs,
-        ref StringBuilder text)
+        List<WordStarRun> runs,
+        StringBuilder text)
     {
         if (LastVisible(text) is { } held)
         {

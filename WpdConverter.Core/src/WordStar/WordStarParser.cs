@@ -533,15 +533,15 @@ internal static class WordStarParser
             if (style.TabStops.Count > 0)
                 _tabs = style.TabStops.ToList();
 
-            WordStarStyle run = line.Style;
-            run.ParagraphStyle = style;
-            run.FontFamily = style.FontFamily ?? run.FontFamily;
-            run.FontSizePt = style.FontSizePt ?? run.FontSizePt;
-            run.ColorHex = style.ColorHex ?? run.ColorHex;
-            run.Bold = style.Bold ?? run.Bold;
-            run.Italic = style.Italic ?? run.Italic;
-            run.Underline = style.Underline ?? run.Underline;
-            run.Strikeout = style.Strikeout ?? run.Strikeout;
+            WordStarStyle runStyle = line.Style;
+            runStyle.ParagraphStyle = style;
+            runStyle.FontFamily = style.FontFamily ?? runStyle.FontFamily;
+            runStyle.FontSizePt = style.FontSizePt ?? runStyle.FontSizePt;
+            runStyle.ColorHex = style.ColorHex ?? runStyle.ColorHex;
+            runStyle.Bold = style.Bold ?? runStyle.Bold;
+            runStyle.Italic = style.Italic ?? runStyle.Italic;
+            runStyle.Underline = style.Underline ?? runStyle.Underline;
+            runStyle.Strikeout = style.Strikeout ?? runStyle.Strikeout;
         }
 
         private void EndLine()
