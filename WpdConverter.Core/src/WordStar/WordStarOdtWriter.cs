@@ -43,10 +43,10 @@ internal static class WordStarOdtWriter
                 // A table cannot carry a master page, so when the first body item is a table an
                 // empty paragraph is placed in front of it to carry the master page and
                 // page-number restart.
-                string? firstHeadingMaster = TakeHeadingMaster(ref firstBodyParagraph, ref restartNumbering);
-                if (firstHeadingMaster is not null)
+                string? tableMasterPage = TakeBodyMasterPage(ref firstBodyParagraph, ref restartNumbering);
+                if (tableMasterPage is not null)
                     body.Append("<text:p text:style-name=\"")
-                        .Append(styles.Paragraph(string.Empty, null, null, firstHeadingMaster, doc.FirstPageNumber))
+                        .Append(styles.Paragraph(string.Empty, null, null, tableMasterPage, doc.FirstPageNumber))
                         .Append("\"/>");
                 AppendTable(body, rows, styles);
                 // The loop increment adds one more, so consumed paragraphs are skipped exactly;
@@ -57,10 +57,10 @@ internal static class WordStarOdtWriter
 
             WordStarParagraph para = doc.Paragraphs[i];
             bool monospace = WordStarWriters.IsCharacterGraphicsParagraph(para);
-            string? headingMaster = TakeHeadingMaster(ref firstBodyParagraph, ref restartNumbering);
+            string? masterPage = TakeBodyMasterPage(ref firstBodyParagraph, ref restartNumbering);
             string paragraphStyle = styles.Paragraph(ParagraphProperties(para, doc.Page), TabStops(para),
-                monospace ? "style:font-name=\"Courier New\" fo:font-size=\"10pt\"" : null, headingMaster,
-                headingMaster is not null ? doc.FirstPageNumber : null);
+                monospace ? "style:font-name=\"Courier New\" fo:font-size=\"10pt\"" : null, masterPage,
+                masterPage is not null ? doc.FirstPageNumber : null);
             // The Courier New face is declared only when a character-graphics paragraph actually
             // uses it.
             if (monospace) styles.UseFont("Courier New");
@@ -212,7 +212,7 @@ internal static class WordStarOdtWriter
             // Picture names are numbered from the list count, so they stay unique and match the
             // manifest entries written later from the same list.
             string picturePath = $"Pictures/image{pictures.Count + 1}.png";
-            pictures.Add((picturePath, run.ImagePng));
+            pictures.Add((picturePath, png));
             (long widthEmu, long heightEmu) = WordStarWriters.ImageExtentEmu(run.ImageWidthPx, run.ImageHeightPx);
             body.Append("<draw:frame draw:name=\"Image").Append(pictures.Count)
                 .Append("\" text:anchor-type=\"as-char\" svg:width=\"").Append(Inches(widthEmu / 914400.0))
@@ -234,8 +234,8 @@ internal static class WordStarOdtWriter
             if (note is not null)
             {
                 var noteText = new OdtText(body);
-                foreach (WordStarRun nested in WordStarWriters.NoteRuns(note))
-                    AppendStyledText(body, noteText, nested, false, styles);
+                foreach (WordStarRun noteRun in WordStarWriters.NoteRuns(note))
+                    AppendStyledText(body, noteText, noteRun, false, styles);
             }
             body.Append("</text:p></text:note-body></text:note>");
             // Note text uses its own OdtText; the paragraph's writer is only told that inline
@@ -435,7 +435,7 @@ internal static class WordStarOdtWriter
 
     // The body master page (with the document's first page number) is applied once, to the first
     // body paragraph, and only when numbering restarts after the contents or at another first page.
-    private static string? TakeHeadingMaster(ref bool first, ref bool restart)
+    private static string? TakeBodyMasterPage(ref bool first, ref bool restart)
     {
         if (!first) return null;
         first = false;

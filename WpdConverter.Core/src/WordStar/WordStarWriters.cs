@@ -81,8 +81,7 @@ internal static class WordStarWriters
                 .Append(doc.Page.ColumnGutterInches.ToString("0.###", CultureInfo.InvariantCulture)).Append("in;}");
             sb.AppendLine();
         }
-        var lineHeightCss = LineHeightCss(doc.Page);
-        sb.Append("body,p{line-height:").Append(lineHeightCss).AppendLine(";}");
+        sb.Append("body,p{line-height:").Append(LineHeightCss(doc.Page)).AppendLine(";}");
         sb.AppendLine("p{margin:0;white-space:pre-wrap;}");
         sb.AppendLine("pre.ws-table{font-family:Consolas,'Courier New',monospace;font-size:11pt;line-height:1.15;margin:0 0 0.75em 0;white-space:pre;}");
         sb.AppendLine("table.ws-box-table{border-collapse:collapse;margin:0 0 0.75em 0;font-family:Consolas,'Courier New',monospace;font-size:11pt;}");
@@ -152,12 +151,12 @@ internal static class WordStarWriters
                 continue;
             }
             // TryRead reports how many paragraphs the table used up. The loop adds one of them
-            // itself, so i moves forward by boxed - 1.
-            if (WordStarBoxTables.TryRead(doc.Paragraphs, i, out var boxed, out var boxedRows))
+            // itself, so i moves forward by consumed - 1.
+            if (WordStarBoxTables.TryRead(doc.Paragraphs, i, out var consumed, out var boxedRows))
             {
                 if (wsTableOpen) { sb.AppendLine("</pre>"); wsTableOpen = false; }
                 WordStarBoxTables.AppendHtml(sb, boxedRows);
-                i += boxed - 1;
+                i += consumed - 1;
                 continue;
             }
             if (para.PageBreakBefore)
@@ -210,13 +209,13 @@ internal static class WordStarWriters
         // is the font for character graphics. Other families are appended once each, compared
         // without regard to case.
         var fonts = new List<string> { "Times New Roman", "Courier New", "Arial" };
-        foreach (var run in doc.Paragraphs.SelectMany(p => p.Runs)
+        foreach (var family in doc.Paragraphs.SelectMany(p => p.Runs)
                      .Select(r => r.FontFamily)
                      .Append(doc.HeaderStyle?.FontFamily)
                      .Append(doc.FooterStyle?.FontFamily))
         {
-            if (!string.IsNullOrEmpty(run) && !fonts.Contains(run, StringComparer.OrdinalIgnoreCase))
-                fonts.Add(run);
+            if (!string.IsNullOrEmpty(family) && !fonts.Contains(family, StringComparer.OrdinalIgnoreCase))
+                fonts.Add(family);
         }
 
         var colors = new List<string> { "#000000" };
@@ -256,11 +255,11 @@ internal static class WordStarWriters
             // 1 in = 6.5 in, which is 9360 twips.
             var tocRightTab = Twips(page.PageWidthInches - page.MarginLeftInches - page.MarginRightInches);
             sb.Append("\\sectd ");
-            for (var earlier = 0; earlier < tocLists.Count; earlier++)
+            for (var listIndex = 0; listIndex < tocLists.Count; listIndex++)
             {
-                if (earlier > 0)
+                if (listIndex > 0)
                     sb.Append("\\pard\\plain\\f0\\fs24\\par ");
-                foreach (var entry in tocLists[earlier])
+                foreach (var entry in tocLists[listIndex])
                 {
                     sb.Append("\\pard\\plain\\f0\\fs24");
                     if (entry.PageBreakBefore)
@@ -288,7 +287,7 @@ internal static class WordStarWriters
             sb.Append("\\pgnrestart\\pgnstarts").Append(doc.FirstPageNumber);
         if (doc.Page.ColumnCount > 1)
             sb.Append("\\cols").Append(doc.Page.ColumnCount).Append("\\colsx")
-                .Append(Math.Max(120, (int)(doc.Page.ColumnGutterInches * 1440)));
+                .Append(Math.Max(120, (int)(doc.Page.ColumnGutterInches * WordStarMeasurements.TwipsPerInch)));
         if (doc.Page.LineNumbering)
             sb.Append("\\linemod1\\linex360\\linerestart");
         // Continuous underline needs nothing here: each underlined run's \ul already underlines
@@ -303,10 +302,10 @@ internal static class WordStarWriters
         for (var i = 0; i < doc.Paragraphs.Count; i++)
         {
             var para = doc.Paragraphs[i];
-            if (WordStarBoxTables.TryRead(doc.Paragraphs, i, out var boxed, out var boxedRows))
+            if (WordStarBoxTables.TryRead(doc.Paragraphs, i, out var consumed, out var boxedRows))
             {
                 AppendRtfTable(sb, boxedRows);
-                i += boxed - 1;
+                i += consumed - 1;
                 continue;
             }
             sb.Append("\\pard");
@@ -372,8 +371,8 @@ internal static class WordStarWriters
         var data = run.ImagePng!;
         // At 96 px per inch and 1440 twips per inch, one pixel is 15 twips, so 640 px is 9600
         // twips. Math.Max keeps a zero size at least 1 twip.
-        var wTwips = Math.Max(1, run.ImageWidthPx * 1440 / 96);
-        var hTwips = Math.Max(1, run.ImageHeightPx * 1440 / 96);
+        var wTwips = Math.Max(1, run.ImageWidthPx * WordStarMeasurements.TwipsPerInch / 96);
+        var hTwips = Math.Max(1, run.ImageHeightPx * WordStarMeasurements.TwipsPerInch / 96);
         // Pictures wider than 8640 twips (6 inches) are scaled down to that width, with height
         // scaled by the same ratio. For example, 1200 × 600 px is 18000 × 9000 twips, which
         // becomes 8640 × 4320.
@@ -410,19 +409,19 @@ internal static class WordStarWriters
         var bodySection = new SectionProperties(
             new PageSize
             {
-                Width = (UInt32Value)(uint)Math.Max(1, page.PageWidthInches * 1440),
-                Height = (UInt32Value)(uint)Math.Max(1, page.PageHeightInches * 1440),
+                Width = (uint)Math.Max(1, page.PageWidthInches * WordStarMeasurements.TwipsPerInch),
+                Height = (uint)Math.Max(1, page.PageHeightInches * WordStarMeasurements.TwipsPerInch),
                 Orient = doc.Page.Landscape ? PageOrientationValues.Landscape : PageOrientationValues.Portrait
             },
             new PageMargin
             {
-                Left = (UInt32Value)(uint)Math.Max(0, page.MarginLeftInches * 1440),
-                Right = (UInt32Value)(uint)Math.Max(0, page.MarginRightInches * 1440),
-                Top = (Int32Value)(int)Math.Max(0, page.MarginTopInches * 1440),
-                Bottom = (Int32Value)(int)Math.Max(0, page.MarginBottomInches * 1440),
-                Header = (UInt32Value)(uint)Math.Max(0, doc.Page.HeaderMarginLines / 6d * 1440),
-                Footer = (UInt32Value)(uint)Math.Max(0, doc.Page.FooterMarginLines / 6d * 1440),
-                Gutter = (UInt32Value)0
+                Left = (uint)Math.Max(0, page.MarginLeftInches * WordStarMeasurements.TwipsPerInch),
+                Right = (uint)Math.Max(0, page.MarginRightInches * WordStarMeasurements.TwipsPerInch),
+                Top = (int)Math.Max(0, page.MarginTopInches * WordStarMeasurements.TwipsPerInch),
+                Bottom = (int)Math.Max(0, page.MarginBottomInches * WordStarMeasurements.TwipsPerInch),
+                Header = (uint)Math.Max(0, doc.Page.HeaderMarginLines / 6d * WordStarMeasurements.TwipsPerInch),
+                Footer = (uint)Math.Max(0, doc.Page.FooterMarginLines / 6d * WordStarMeasurements.TwipsPerInch),
+                Gutter = 0U
             });
         if (doc.Page.LineNumbering)
             bodySection.AppendChild(new LineNumberType
@@ -432,23 +431,23 @@ internal static class WordStarWriters
             });
         // When contents come first, the body section needs an explicit page-number start.
         // Otherwise its numbering would run on from the contents pages.
-        var hasCharacterSectionProperties = TocLists(doc).Count > 0;
-        if (hasCharacterSectionProperties || doc.FirstPageNumber != 1)
+        var hasContents = TocLists(doc).Count > 0;
+        if (hasContents || doc.FirstPageNumber != 1)
             bodySection.AppendChild(new PageNumberType { Start = doc.FirstPageNumber });
         if (doc.Page.ColumnCount > 1)
             bodySection.AppendChild(new Columns
             {
-                ColumnCount = (Int16Value)(short)doc.Page.ColumnCount,
+                ColumnCount = (short)doc.Page.ColumnCount,
                 EqualWidth = true,
-                Space = ((int)(doc.Page.ColumnGutterInches * 1440)).ToString(CultureInfo.InvariantCulture)
+                Space = ((int)(doc.Page.ColumnGutterInches * WordStarMeasurements.TwipsPerInch)).ToString(CultureInfo.InvariantCulture)
             });
 
-        var hasRunningPages = doc.OddHeaderLines.Count > 0 || doc.EvenHeaderLines.Count > 0 ||
+        var hasOddEvenRunningLines = doc.OddHeaderLines.Count > 0 || doc.EvenHeaderLines.Count > 0 ||
                               doc.OddFooterLines.Count > 0 || doc.EvenFooterLines.Count > 0;
         var documentSettings = new Settings();
         // Even/odd headers are switched on only when odd or even running lines exist. Otherwise
         // the default header and footer apply to every page.
-        if (hasRunningPages)
+        if (hasOddEvenRunningLines)
             documentSettings.AppendChild(new EvenAndOddHeaders());
         documentSettings.AppendChild(new Compatibility(new CompatibilitySetting
         {
@@ -480,20 +479,20 @@ internal static class WordStarWriters
             endnotes.Endnotes = CreateEndnotesPart(doc.Endnotes);
         }
 
-        if (hasCharacterSectionProperties)
+        if (hasContents)
         {
             var textWidth = (int)Math.Round((page.PageWidthInches - page.MarginLeftInches -
-                                             page.MarginRightInches) * 1440);
+                                             page.MarginRightInches) * WordStarMeasurements.TwipsPerInch);
             // The right tab for page numbers is kept at 1 inch or more even when the margins leave
             // less.
-            AppendDocxContents(body, doc, bodySection, Math.Max(1440, textWidth));
+            AppendDocxContents(body, doc, bodySection, Math.Max(WordStarMeasurements.TwipsPerInch, textWidth));
         }
         for (var i = 0; i < doc.Paragraphs.Count; i++)
         {
-            if (WordStarBoxTables.TryRead(doc.Paragraphs, i, out var boxed, out var boxedRows))
+            if (WordStarBoxTables.TryRead(doc.Paragraphs, i, out var consumed, out var boxedRows))
             {
                 body.AppendChild(CreateDocxTable(boxedRows));
-                i += boxed - 1;
+                i += consumed - 1;
                 continue;
             }
             var para = doc.Paragraphs[i];
@@ -667,8 +666,8 @@ internal static class WordStarWriters
         if (run.ImagePng is { Length: > 0 })
         {
             var alt = WebUtility.HtmlEncode(run.ImageName ?? "WordStar graphic");
-            var dataUri = Convert.ToBase64String(run.ImagePng);
-            return $"<img class=\"ws-graphic\" src=\"data:image/png;base64,{dataUri}\" alt=\"{alt}\" />";
+            var base64 = Convert.ToBase64String(run.ImagePng);
+            return $"<img class=\"ws-graphic\" src=\"data:image/png;base64,{base64}\" alt=\"{alt}\" />";
         }
         if (run.MissingGraphic)
             return "<span class=\"ws-missing-graphic\">" + WebUtility.HtmlEncode(run.Text) + "</span>";
@@ -705,7 +704,7 @@ internal static class WordStarWriters
         // A family that already contains a comma is taken as a ready-made font stack and used as
         // is.
         if (family.Contains(',')) return family;
-        var fallback = family switch
+        return family switch
         {
             "Courier New" => "'Courier New',Consolas,monospace",
             "Arial" => "Arial,Helvetica,sans-serif",
@@ -714,7 +713,6 @@ internal static class WordStarWriters
             "Aachen" => "Aachen,Impact,sans-serif",
             _ => "'" + family.Replace("'", "\\'", StringComparison.Ordinal) + "'"
         };
-        return fallback;
     }
 
     private static void AppendHtmlNotes(StringBuilder sb, string title, string cssClass,
@@ -901,8 +899,7 @@ internal static class WordStarWriters
         // Runs take precedence over plain text. An entry with neither returns its empty runs list.
         if (entry.Runs.Count > 0 || entry.Text.Length == 0)
             return entry.Runs;
-        IReadOnlyList<WordStarRun> runs = new[] { new WordStarRun { Text = entry.Text } };
-        return runs;
+        return new[] { new WordStarRun { Text = entry.Text } };
     }
     private static void AppendHtmlContents(StringBuilder sb, WordStarDocument doc)
     {
@@ -1021,7 +1018,7 @@ internal static class WordStarWriters
         sb.Append('}');
     }
 
-    private static int Twips(double inches) => (int)Math.Round(Math.Max(0, inches) * 1440);
+    private static int Twips(double inches) => (int)Math.Round(Math.Max(0, inches) * WordStarMeasurements.TwipsPerInch);
 
     private static void AppendRtfTable(StringBuilder sb, IReadOnlyList<WordStarBoxTables.Row> rows)
     {
@@ -1030,11 +1027,11 @@ internal static class WordStarWriters
             sb.Append("\\trowd\\trgaph70 ");
             // Cells are a fixed 1 inch wide, so right edges fall at 1440, 2880, and so on,
             // whatever the text length.
-            var position = 1440;
+            var position = WordStarMeasurements.TwipsPerInch;
             foreach (var _ in row.Cells)
             {
                 sb.Append("\\cellx").Append(position).Append(' ');
-                position += 1440;
+                position += WordStarMeasurements.TwipsPerInch;
             }
             sb.Append("\\pard\\intbl ");
             foreach (var cell in row.Cells)
@@ -1223,8 +1220,7 @@ internal static class WordStarWriters
     {
         if (note.Runs.Count > 0)
             return note.Runs;
-        IReadOnlyList<WordStarRun> runs = new[] { new WordStarRun { Text = note.Text } };
-        return runs;
+        return new[] { new WordStarRun { Text = note.Text } };
     }
 
     private static void AppendRtfTextRun(StringBuilder sb, WordStarRun run, List<string> fonts, List<string> colors,
@@ -1240,11 +1236,11 @@ internal static class WordStarWriters
             sb.Append("\\fs").Append((int)Math.Round(size * 2)).Append(' ');
         if (!string.IsNullOrEmpty(run.ColorHex))
         {
-            var ci = colors.FindIndex(c => c.Equals(run.ColorHex, StringComparison.OrdinalIgnoreCase));
+            var colorIndex = colors.FindIndex(c => c.Equals(run.ColorHex, StringComparison.OrdinalIgnoreCase));
             // The colour table opens with an empty entry, which is the auto colour, so colors[i]
             // sits at table slot i + 1. The fixed "#000000" entry is therefore \cf1, and a colour
             // missing from the list leaves the current colour as it is.
-            if (ci >= 0) sb.Append("\\cf").Append(ci + 1).Append(' ');
+            if (colorIndex >= 0) sb.Append("\\cf").Append(colorIndex + 1).Append(' ');
         }
         if (run.Bold) sb.Append("\\b ");
         if (run.Italic || run.MissingGraphic) sb.Append("\\i ");
