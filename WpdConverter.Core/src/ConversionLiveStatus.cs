@@ -129,23 +129,23 @@ public static class ConversionLiveStatus
 
     private static string DescribeActivity(string? activityMessage, string formatName)
     {
-        var a = activityMessage?.Trim() ?? "";
-        if (a.Length == 0)
+        var message = activityMessage?.Trim() ?? "";
+        if (message.Length == 0)
             return $"Converting {formatName} files now";
 
         // Keyword order matters: the first match wins, so a message naming both metadata and
         // failure shows as metadata extraction.
-        if (Contains(a, "extract") || Contains(a, "metadata"))
+        if (Contains(message, "extract") || Contains(message, "metadata"))
             return ExtractingMetadata();
-        if (Contains(a, "prepar"))
+        if (Contains(message, "prepar"))
             return $"Preparing {formatName} files now";
-        if (Contains(a, "cancel"))
+        if (Contains(message, "cancel"))
             return "Cancelling conversion…";
-        if (Contains(a, "archiv") || Contains(a, "zip"))
+        if (Contains(message, "archiv") || Contains(message, "zip"))
             return PackingArchives();
-        if (Contains(a, "skip"))
+        if (Contains(message, "skip"))
             return $"Skipping files that cannot convert to {formatName}";
-        if (Contains(a, "fail") || Contains(a, "error"))
+        if (Contains(message, "fail") || Contains(message, "error"))
             return Failed();
 
         return $"Converting {formatName} files now";

@@ -24,17 +24,14 @@ public static class ConversionOutputFreshness
             if (!File.Exists(outputPath) || !File.Exists(sourcePath))
                 return false;
 
-            var info = new FileInfo(outputPath);
+            var output = new FileInfo(outputPath);
             // A zero-length output is treated as a failed earlier write and converted again.
-            if (info.Length <= 0)
+            if (output.Length <= 0)
                 return false;
 
-            var src = new FileInfo(sourcePath);
-            var srcTicks = src.LastWriteTimeUtc;
-            var outTicks = info.LastWriteTimeUtc;
             // Equal timestamps count as current, so coarse timestamp resolution can skip a source
             // edited within the same tick.
-            return outTicks >= srcTicks;
+            return output.LastWriteTimeUtc >= new FileInfo(sourcePath).LastWriteTimeUtc;
         }
         catch
         {

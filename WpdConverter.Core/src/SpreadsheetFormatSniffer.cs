@@ -52,7 +52,7 @@ namespace WpdConverter.Core.Conversion
             try
             {
                 // Eight bytes is enough for the longest signature checked, the OLE header.
-                Span<byte> header = stackalloc byte[8];
+                Span<byte> header = stackalloc byte[OleCompoundHeader.Length];
                 using FileStream fs = File.OpenRead(path);
                 // Files under 4 bytes cannot hold any signature checked here, so they count as
                 // unrecognised.
@@ -86,8 +86,8 @@ namespace WpdConverter.Core.Conversion
                 {
                     // The two bytes are combined as a little-endian value, so bytes 02 00 give
                     // 0x0002.
-                    ushort beginning = (ushort)(header[2] | (header[3] << 8));
-                    if (beginning == 0x0002 || beginning == 0x001A)
+                    ushort bofRecordLength = (ushort)(header[2] | (header[3] << 8));
+                    if (bofRecordLength == 0x0002 || bofRecordLength == 0x001A)
                     {
                         return true;
                     }

@@ -75,7 +75,7 @@ internal static class SamEmbeddedParser
     }
 
     /// <summary>True when the bytes begin with a known picture or OLE signature.</summary>
-    public static bool IsInBodyEmbedSignature(ReadOnlySpan<byte> data) => Match(data) is not null;
+    public static bool StartsWithEmbedSignature(ReadOnlySpan<byte> data) => Match(data) is not null;
 
     /// <summary>
     /// The extension for a signature at the start of <paramref name="d"/>. The short signatures

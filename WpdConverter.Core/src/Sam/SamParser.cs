@@ -113,8 +113,7 @@ internal static class SamParser
             throw new InvalidDataException($"{path}: missing [edoc] section.");
         }
 
-        var edocLength = "[edoc]".Length;
-        var edocStart = edocIndex + edocLength;
+        var edocStart = edocIndex + "[edoc]".Length;
         var headerBytes = bytes.AsSpan(0, edocIndex);
         // Body must not include [Embedded]: byte scans (table / layout regex) and the legacy
         // binary sweep can alter embedded payload bytes. Embedded tail still takes priority for offsets.
@@ -135,13 +134,13 @@ internal static class SamParser
         // Parse [Embedded] early so we can use the embedded image offset to bound the textual body.
         var embeddedObjects = SamEmbeddedParser.ParseAndExtract(bytes, edocStart, Warn);
         var bodyLimit = embeddedStart >= 0 ? embeddedStart : bytes.Length;
-        var tightenBodyByEmbedded = SamEmbeddedParser.EarliestBodyPayloadOffset(
+        var earliestBodyPayloadOffset = SamEmbeddedParser.EarliestBodyPayloadOffset(
                 embeddedObjects,
                 edocStart,
                 embeddedStart);
 
-        var embedSignOffset = SamEmbeddedParser.FindEarliestEmbedSignatureOffset(bytes, edocStart, bodyLimit);
-        var cut = MinOffset(tightenBodyByEmbedded, embedSignOffset);
+        var embedSignatureOffset = SamEmbeddedParser.FindEarliestEmbedSignatureOffset(bytes, edocStart, bodyLimit);
+        var cut = MinOffset(earliestBodyPayloadOffset, embedSignatureOffset);
 
         // A body line holding only ">" followed by binary or control-heavy bytes marks where text
         // ends; the offset is relative to edocStart, and zero is ignored because it cannot shorten
@@ -154,15 +153,15 @@ internal static class SamParser
 
         // A cut is applied only when it falls strictly inside the body, so a candidate at or
         // before edocStart, or at or past the [Embedded] section, leaves bodyLimit unchanged.
-        if (cut is int { } cutOff && cutOff > edocStart && cutOff < bodyLimit)
+        if (cut is int cutOff && cutOff > edocStart && cutOff < bodyLimit)
         {
             bodyLimit = cutOff;
         }
 
         var bodyBytes = bytes.AsSpan(edocStart, Math.Max(0, bodyLimit - edocStart));
 
-        // Decoding must follow [charset] and switch to CharsetMap (default Windows-1252); do not
-        // use UTF-8-only decoding for the header/body.
+        // The header and body are decoded with the encoding that CharsetMap gives for [charset]
+        // (Windows-1252 by default), not as UTF-8.
         var headerScan = ReadHeaderSections(Encoding.ASCII.GetString(headerBytes));
         var charsetValues = headerScan.GetValueOrDefault("charset") ?? [];
         var charsetKey = charsetValues.Count > 0 ? charsetValues[0].Trim() : "";
@@ -255,8 +254,8 @@ internal static class SamParser
                 document.PageLayout = externalStyleSheet.PageLayout;
             }
 
-            MergeFrameParagraphs(document.HeaderParagraphs, externalStyleSheet.HeaderParagraphs);
-            MergeFrameParagraphs(document.FooterParagraphs, externalStyleSheet.FooterParagraphs);
+            MergeHeaderFooterParagraphs(document.HeaderParagraphs, externalStyleSheet.HeaderParagraphs);
+            MergeHeaderFooterParagraphs(document.FooterParagraphs, externalStyleSheet.FooterParagraphs);
             MergeDocumentFrames(document.DocumentFrames, externalStyleSheet.DocumentFrames);
 
             // Fallback paragraphs from the style sheet replace the body only when the document
@@ -303,7 +302,7 @@ internal static class SamParser
         return result;
     }
 
-    private static void MergeFrameParagraphs(List<SamParagraph> target, List<SamParagraph> fallback)
+    private static void MergeHeaderFooterParagraphs(List<SamParagraph> target, List<SamParagraph> fallback)
     {
         if (target.Count == 0 && fallback.Count > 0)
         {
@@ -366,7 +365,7 @@ internal static class SamParser
             }
 
             var rest = body[cut..];
-            if (SamEmbeddedParser.IsInBodyEmbedSignature(rest) || LooksControlish(rest))
+            if (SamEmbeddedParser.StartsWithEmbedSignature(rest) || LooksControlish(rest))
             {
                 return cut;
             }
@@ -393,7 +392,7 @@ internal static class SamParser
             var b = rest[i];
             // Counts bytes below tab, the range between carriage return and space, and NUL; tab,
             // line feed, vertical tab, form feed and carriage return count as text.
-            if (b < (byte)'\t' || (b > (byte)'\r' && b < 32) || b == 0)
+            if (b < '\t' || (b > '\r' && b < 32) || b == 0)
             {
                 bad++;
             }

@@ -16,7 +16,7 @@ internal static class SamSzddDecompressor
 
     /// <summary>True for the SZDD magic followed by compression mode 'A', the only mode defined.</summary>
     public static bool IsSzddCompressed(ReadOnlySpan<byte> data) =>
-        data.Length >= HeaderLength && data.StartsWith(Magic) && data[8] == (byte)'A';
+        data.Length >= HeaderLength && data.StartsWith(Magic) && data[8] == 'A';
 
     /// <summary>
     /// Unpacks the LZSS stream. False for a header that is not SZDD, a stated length the data
