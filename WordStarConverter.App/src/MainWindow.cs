@@ -40,9 +40,9 @@ public sealed class MainWindow : Window
             .Where(f => f != OutputFormat.Auto && WordStarFormatConverter.SupportsDirectOutput(f))
             .Select(f => (f, new CheckBox { Content = FormatName(f), IsChecked = f == OutputFormat.Docx, Margin = new Thickness(6) }))
             .ToList();
-        var formats = new StackPanel { Orientation = Orientation.Horizontal };
+        var formatPanel = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var (_, box) in _formats)
-            formats.Children.Add(box);
+            formatPanel.Children.Add(box);
 
         _convert.Click += async (_, _) => await ConvertAsync();
         _library.Click += (_, _) => App.CreateConversionLibrary().Show();
@@ -68,7 +68,7 @@ public sealed class MainWindow : Window
             Children =
             {
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { _convert, _library } },
-                formats,
+                formatPanel,
                 _status,
                 _strip,
             },

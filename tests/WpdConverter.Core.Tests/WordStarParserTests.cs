@@ -294,7 +294,7 @@ public class WordStarParserTests
         int style = 54;
         BitConverter.GetBytes((short)240).CopyTo(library, style + 2); // 12 pt
         BitConverter.GetBytes((ushort)4).CopyTo(library, style + 4); // Arial
-        BitConverter.GetBytes((short)1800).CopyTo(library, style + 12); // left margin 1"
+        BitConverter.GetBytes((short)WordStarMeasurements.HmiPerInch).CopyTo(library, style + 12); // left margin 1"
         library[style + 86] = unchecked((byte)-2); // centred
         library[style + 87] = 1;
         library[style + 91] = 1 << 6; // bold on

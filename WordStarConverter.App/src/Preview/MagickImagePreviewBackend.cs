@@ -75,7 +75,7 @@ public sealed class MagickImagePreviewBackend : IImagePreviewBackend
         yield return Path.Combine(baseDir, "ImageMagick", "x64", "magick.exe");
         yield return Path.Combine(baseDir, "ImageMagick", "x86", "magick.exe");
 
-        DirectoryInfo? dir = null;
+        DirectoryInfo? dir;
         try
         {
             dir = new DirectoryInfo(baseDir);

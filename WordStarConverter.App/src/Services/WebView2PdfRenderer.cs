@@ -77,11 +77,6 @@ public sealed class WebView2PdfRenderer : IHtmlToPdfRenderer, IDisposable
 
             return completed;
         }
-        catch (OperationCanceledException)
-        {
-            await ResetCoreAsync().ConfigureAwait(false);
-            throw;
-        }
         catch
         {
             await ResetCoreAsync().ConfigureAwait(false);
@@ -193,10 +188,9 @@ public sealed class WebView2PdfRenderer : IHtmlToPdfRenderer, IDisposable
             var environment = await WebView2RuntimeLocator
                 .CreateEnvironmentAsync(_userDataFolder)
                 .ConfigureAwait(true);
-            var controller = await environment
+            _controller = await environment
                 .CreateCoreWebView2ControllerAsync(_host.Handle)
                 .ConfigureAwait(true);
-            _controller = controller;
             // Controller bounds match the host size so layout width is the same on every render.
             _controller.Bounds = new Rectangle(0, 0, HostWidth, HostHeight);
             _controller.IsVisible = true;
